@@ -9,10 +9,11 @@
 static class PortGuardAgentTray {
     [STAThread]
     static void Main(string[] args) {
-        // The user's SID scopes the instance to that user, and the "-configure" suffix gives the
-        // elevated relaunch its own mutex so it can start while the ordinary tray holds the plain
-        // name.
-        var name = "Local\\PortGuardTray-" + System.Security.Principal.WindowsIdentity.GetCurrent().User.Value + (args.Contains("--configure") ? "-configure" : "");
+        // The user's SID (the user's name where the runtime has no SID, as Mono has none) scopes
+        // the instance to that user, and the "-configure" suffix gives the elevated relaunch its
+        // own mutex so it can start while the ordinary tray holds the plain name.
+        string user; try { user = System.Security.Principal.WindowsIdentity.GetCurrent().User.Value; } catch (NotImplementedException) { user = Environment.UserName; }
+        var name = "Local\\PortGuardTray-" + user + (args.Contains("--configure") ? "-configure" : "");
         using var mutex = new Mutex(true, name, out var created);
         using var show = new EventWaitHandle(false, EventResetMode.AutoReset, name + "-show");
         // Another process already owns the mutex, so this one exits, first setting the shared
