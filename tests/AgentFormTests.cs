@@ -16,7 +16,7 @@ public sealed class AgentFormTests : IDisposable {
     static void Write(string name, string text) => File.WriteAllText(Path.Combine(Root, name), text);
     static T Field<T>(AgentForm form, string name) => (T)typeof(AgentForm).GetField(name, Private).GetValue(form);
     static void Pump(Func<bool> done) { for (var until = DateTime.Now.AddSeconds(20); !done() && DateTime.Now < until; Thread.Sleep(10)) Application.DoEvents(); }
-    /// <summary>Clicks Save with the given address and box, as root, and returns the message shown.</summary>
+    /// <summary>Runs Save, as the button's click does, with the given address and box, and returns the message shown.</summary>
     static string Save(AgentForm form, string address, bool http) {
         Field<TextBox>(form, "url").Text = address; Field<CheckBox>(form, "http").Checked = http;
         var save = (Task)typeof(AgentForm).GetMethod("Save", Private).Invoke(form, null);
