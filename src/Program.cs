@@ -109,12 +109,15 @@ sealed class AgentForm : Form {
             // same folder.
             var path = Path.Combine(root, "agent.json"); var temporary = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
             await File.WriteAllTextAsync(temporary, System.Text.Json.JsonSerializer.Serialize(new { ServerUrl = target.GetLeftPart(UriPartial.Authority), AllowInsecureHttp = http.Checked }));
-            // Overwrite is true; the service is then stopped, given three seconds, and started by
-            // swapping the first sc.exe argument.
+            // Overwrite is true; the service is then stopped and started by swapping the first
+            // sc.exe argument.
             File.Move(temporary, path, true);
             // Restart only after atomically replacing the knob.
-            var startInfo = new System.Diagnostics.ProcessStartInfo(Path.Combine(Environment.SystemDirectory, "sc.exe")) { UseShellExecute = false, CreateNoWindow = true }; startInfo.ArgumentList.Add("stop"); startInfo.ArgumentList.Add("PortGuardAgent"); using var stop = System.Diagnostics.Process.Start(startInfo); if (stop != null) await stop.WaitForExitAsync(); await Task.Delay(3000); startInfo.ArgumentList[0] = "start"; using var start = System.Diagnostics.Process.Start(startInfo); if (start != null) await start.WaitForExitAsync();
-            message.Text = "Address saved. Check connection status; approve new endpoints from Console.";
+            var startInfo = new System.Diagnostics.ProcessStartInfo(Path.Combine(Environment.SystemDirectory, "sc.exe")) { UseShellExecute = false, CreateNoWindow = true }; startInfo.ArgumentList.Add("stop"); startInfo.ArgumentList.Add("PortGuardAgent"); using var stop = System.Diagnostics.Process.Start(startInfo); if (stop != null) await stop.WaitForExitAsync(); startInfo.ArgumentList[0] = "start";
+            // sc.exe stop only asks the service to stop, and start fails while it is still running,
+            // so start is tried every three seconds for up to thirty until sc.exe reports success.
+            var started = -1; for (var attempt = 0; attempt < 10 && started != 0; attempt++) { await Task.Delay(3000); using var start = System.Diagnostics.Process.Start(startInfo); await start.WaitForExitAsync(); started = start.ExitCode; }
+            message.Text = started == 0 ? "Address saved. Check connection status; approve new endpoints from Console." : "Address saved, but the PortGuardAgent service did not start (sc.exe exit code " + started + ").";
         } catch (Exception exception) { message.Text = exception is InvalidDataException ? exception.Message : "Cannot save or verify the Console address: " + exception.GetType().Name; }
         finally { save.Enabled = true; RefreshStatus(); }
     }

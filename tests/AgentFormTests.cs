@@ -73,7 +73,11 @@ public sealed class AgentFormTests : IDisposable {
             Assert.Equal("""{"ServerUrl":"http://127.0.0.1:8099","AllowInsecureHttp":true}""", File.ReadAllText(Path.Combine(Root, "agent.json")));
             Assert.Empty(Directory.GetFiles(Root, "*.tmp"));
             Assert.Equal(new[] { "stop PortGuardAgent", "start PortGuardAgent" }, File.ReadAllLines(log));
-        } finally { Environment.SetEnvironmentVariable("SC_LOG", null); File.Delete(log); }
+            // A service that takes five seconds to stop refuses the first start; it is started on the next try.
+            Environment.SetEnvironmentVariable("SC_STOP_SECONDS", "5"); File.WriteAllText(log, "");
+            Assert.Equal("Address saved. Check connection status; approve new endpoints from Console.", Save(form, "http://127.0.0.1:8099", true));
+            Assert.Equal(new[] { "stop PortGuardAgent", "start PortGuardAgent", "start PortGuardAgent" }, File.ReadAllLines(log));
+        } finally { Environment.SetEnvironmentVariable("SC_LOG", null); Environment.SetEnvironmentVariable("SC_STOP_SECONDS", null); File.Delete(log); }
     }
 
     [Fact]
