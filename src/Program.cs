@@ -91,8 +91,8 @@ sealed class AgentForm : Form {
             // Without a contract file or a string console_instance_id, any valid address is
             // accepted.
             if (File.Exists(contractPath)) {
-                using var state = System.Text.Json.JsonDocument.Parse(File.ReadAllText(contractPath));
-                if (state.RootElement.TryGetProperty("console_instance_id", out var pinned) && pinned.ValueKind == System.Text.Json.JsonValueKind.String) {
+                using var contract = System.Text.Json.JsonDocument.Parse(File.ReadAllText(contractPath));
+                if (contract.RootElement.TryGetProperty("console_instance_id", out var pinned) && pinned.ValueKind == System.Text.Json.JsonValueKind.String) {
                     // With redirects off, a 3xx answer fails EnsureSuccessStatusCode instead of
                     // being followed to another host.
                     using var client = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false }) { Timeout = TimeSpan.FromSeconds(10) };
