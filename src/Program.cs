@@ -112,7 +112,7 @@ sealed class AgentForm : Form {
             // Overwrite is true; the service is then stopped and started by swapping the first
             // sc.exe argument.
             File.Move(temporary, path, true);
-            // Restart only after atomically replacing the knob.
+            // Restart only after atomically replacing agent.json.
             var startInfo = new System.Diagnostics.ProcessStartInfo(Path.Combine(Environment.SystemDirectory, "sc.exe")) { UseShellExecute = false, CreateNoWindow = true }; startInfo.ArgumentList.Add("stop"); startInfo.ArgumentList.Add("PortGuardAgent"); using var stop = System.Diagnostics.Process.Start(startInfo); if (stop != null) await stop.WaitForExitAsync(); startInfo.ArgumentList[0] = "start";
             // sc.exe stop only asks the service to stop, and start fails while it is still running,
             // so start is tried every three seconds for up to thirty until sc.exe reports success.
